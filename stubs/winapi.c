@@ -2,14 +2,19 @@
    reached through the dllmap in each program's exe.config. Strings arrive as UTF-16.
    - Get/WritePrivateProfileString work on a plain text INI file, with the Windows rules; backslashes
      in its path are read as '/'.
-   - There is no console window: GetConsoleWindow gives NULL and ShowWindow does nothing. */
+   - There is no console window: GetConsoleWindow gives NULL and ShowWindow does nothing.
+   - A file mapping is a shared-memory file /dev/shm/<name>, its handle the descriptor plus one. */
 #include <ctype.h>
+#include <fcntl.h>
 #include <iconv.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <sys/mman.h>
+#include <sys/stat.h>
+#include <unistd.h>
 
 typedef uint16_t WCHAR;
 
@@ -161,3 +166,40 @@ long WritePrivateProfileString(const WCHAR *section, const WCHAR *key, const WCH
 void *GetConsoleWindow(void) { return NULL; }
 
 int ShowWindow(void *window, int show) { return 0; }
+
+void *CreateFileMapping(void *file, void *attributes, uint32_t protect, uint32_t sizeHigh,
+                        uint32_t sizeLow, const WCHAR *name)
+{
+    char *n = narrow(name, 0), shm[512];
+    snprintf(shm, sizeof shm, "/%s", n);
+    for (char *c = shm + 1; *c; c++)
+        if (*c == '\\' || *c == '/') *c = '_';
+    int fd = shm_open(shm, O_RDWR | O_CREAT, 0666);
+    if (fd >= 0 && ftruncate(fd, ((off_t)sizeHigh << 32) | sizeLow) != 0) close(fd), fd = -1;
+    free(n);
+    return (void *)(intptr_t)(fd + 1);
+}
+
+static struct { void *at; size_t length; } views[16];
+
+void *MapViewOfFile(void *mapping, uint32_t access, uint32_t offsetHigh, uint32_t offsetLow, size_t bytes)
+{
+    int fd = (int)(intptr_t)mapping - 1;
+    off_t offset = ((off_t)offsetHigh << 32) | offsetLow;
+    struct stat st;
+    if (!bytes && fstat(fd, &st) == 0) bytes = st.st_size - offset;
+    void *at = mmap(NULL, bytes, PROT_READ | PROT_WRITE, MAP_SHARED, fd, offset);
+    if (at == MAP_FAILED) return NULL;
+    for (int i = 0; i < 16; i++)
+        if (!views[i].at) { views[i].at = at, views[i].length = bytes; break; }
+    return at;
+}
+
+int UnmapViewOfFile(void *at)
+{
+    for (int i = 0; at && i < 16; i++)
+        if (views[i].at == at) { views[i].at = NULL; return munmap(at, views[i].length) == 0; }
+    return 0;
+}
+
+int CloseHandle(void *handle) { return close((int)(intptr_t)handle - 1) == 0; }

@@ -1,5 +1,6 @@
 using System;
 using System.Net.NetworkInformation;
+using System.IO;
 using System.IO.Ports;
 using Microsoft.Win32;
 using System.Linq;
@@ -44,7 +45,7 @@ namespace MxPrpSvc
 
         //Overall project variables
         public static IntPtr[] hFileArr = new IntPtr[10];
-        public static Win32.SECURITY_ATTRIBUTES[] securityAttributesOfPRPCards = new Win32.SECURITY_ATTRIBUTES[26];
+        public static Win32Calls.SECURITY_ATTRIBUTES[] securityAttributesOfPRPCards = new Win32Calls.SECURITY_ATTRIBUTES[26];
 
         public static MxPrpClass.PRP_VALUE[] prpValue = new MxPrpClass.PRP_VALUE[10];// for GUID
 
@@ -81,7 +82,9 @@ namespace MxPrpSvc
 
         private void SetDirectoryPath()
         {
-            folderPath = AppDomain.CurrentDomain.BaseDirectory;
+            // Under mono-service the base directory has no trailing separator; file names are
+            // appended to folderPath directly.
+            folderPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         }
 
         /// <summary>
