@@ -30,6 +30,7 @@ namespace Tests
             "[Win32_NetworkAdapter]\nNetConnectionID=PRP 2\nPhysicalAdapter=true\nPNPDeviceID=PCI\\LAN2\nGUID={GUID-2}\n";
 
         private readonly RegistryKey settings = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\SELMERIA\MxPrp");
+        private readonly UpdateStatus updateStatus = new UpdateStatus();
 
         public ServiceTests()
         {
@@ -103,9 +104,32 @@ namespace Tests
             ExecuteProgramLib.ExecutePRPSupervisionFrame();
         }
 
+        /// <summary>
+        /// One pass of Worker.DoWork's loop.
+        /// </summary>
+        private void Pass()
+        {
+            Worker.moduleCardIndex = 0;
+            Worker.boardcontroller.boardControllerFuction(updateStatus);
+        }
+
         private static void Stop()
         {
             Worker.boardcontroller.boardControllerFuction(new CloseFile());
+        }
+
+        /// <summary>
+        /// What the card was sent during two passes: the first that sees the state, and one more.
+        /// </summary>
+        private string[] SentInTwoPasses(string setting)
+        {
+            TextWriter console = Console.Out;
+            StringWriter printed = new StringWriter();
+            Console.SetOut(printed);
+            Pass();
+            Pass();
+            Console.SetOut(console);
+            return printed.ToString().Split('\n').Where(line => line.StartsWith(setting)).Select(line => line.Trim()).ToArray();
         }
 
         /// <summary>
@@ -117,6 +141,11 @@ namespace Tests
             byte[] bytes = File.ReadAllBytes("/dev/shm/MxPrpBoard" + boardIndex);
             return Enumerable.Range(0, 4).Select(i => (long)BitConverter.ToInt32(bytes, i * 4))
                 .Concat(Enumerable.Range(0, 15).Select(i => BitConverter.ToInt64(bytes, 16 + i * 8))).ToArray();
+        }
+
+        private static int[] Supervision()
+        {
+            return Process.GetProcessesByName("PRPSupervisionFrame").Select(p => p.Id).ToArray();
         }
 
         private class Service : MxPrpService
@@ -211,6 +240,59 @@ namespace Tests
             ConfigModuleCard configModuleCard = new ConfigModuleCard();
             configModuleCard.GetOnBoardLan();
             Assert.Equal(new[] { Lan1, Lan2 }, configModuleCard.GetPrpLanLocation().Select(l => l.ToString()));
+        }
+    
+        [Fact]
+        public void AChangedModeRunsItsToolOnceAndRestartsSupervision()
+        {
+            Start();
+            int[] first = Supervision();
+            Pass();
+            Assert.Equal("SetPrpMode.exe 0\nSetHsrMode.exe 2\n", File.ReadAllText(Folder + "tools.log"));
+            Assert.Equal(new[] { "prp", "hsr" }, new[] { Read("Mode", "PrpCard0"), Read("Mode", "PrpCard1") });
+            int[] restarted = Supervision();
+            Assert.Single(restarted);
+            Assert.DoesNotContain(first.Single(), restarted);
+
+            Pass();
+            Assert.Equal(2, File.ReadAllLines(Folder + "tools.log").Length);
+            Assert.Equal(restarted, Supervision());
+            Stop();
+        }
+
+        [Fact]
+        public void ASpeedReachesTheCardOnlyWhenItChanges()
+        {
+            Start();
+            Assert.Equal(new[] { "SetSpeedMode 0x58 1", "SetSpeedMode 0x5A 2" }, SentInTwoPasses("SetSpeedMode"));
+            settings.SetValue("speedMode2", 3);
+            Assert.Equal(new[] { "SetSpeedMode 0x5A 3" }, SentInTwoPasses("SetSpeedMode"));
+            Stop();
+        }
+
+        [Fact]
+        public void TheFaultLedFollowsTheLinkState()
+        {
+            Start();
+            Assert.Equal(new[] { "SetFaultLed 0x58 0", "SetFaultLed 0x5A 1" }, SentInTwoPasses("SetFaultLed"));
+            Device("0x58 1 0 10 1\n0x5A 0 1 7 2\n");
+            Assert.Equal(new[] { "SetFaultLed 0x58 5", "SetFaultLed 0x5A 6" }, SentInTwoPasses("SetFaultLed"));
+            Device(TwoBoards);
+            Assert.Equal(new[] { "SetFaultLed 0x58 0", "SetFaultLed 0x5A 1" }, SentInTwoPasses("SetFaultLed"));
+            Stop();
+        }
+
+        [Fact]
+        public void SharedMemoryHoldsTheRunningTotals()
+        {
+            Start();
+            Pass();
+            Pass();
+            long[] board2 = SharedMemory(2);
+            Assert.Equal(new long[] { 2, 2, 1, 1 }, board2.Take(4));
+            Assert.All(board2.Skip(4), total => Assert.Equal(14, total));
+            Assert.Equal(20, SharedMemory(0)[4]);
+            Stop();
         }
     }
 }
