@@ -157,8 +157,7 @@ namespace Tests
 
         private string OpenFiles()
         {
-            Process ls = Process.Start(new ProcessStartInfo("ls", "-l /proc/" + Process.GetCurrentProcess().Id + "/fd") { UseShellExecute = false, RedirectStandardOutput = true });
-            return ls.StandardOutput.ReadToEnd();
+            return Run("ls", "-l /proc/" + Process.GetCurrentProcess().Id + "/fd");
         }
 
         [Fact]

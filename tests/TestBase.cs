@@ -29,11 +29,14 @@ namespace Tests
         }
 
         /// <summary>
-        /// Runs a command in the test's folder and waits for it.
+        /// Runs a command in the test's folder and gives what it printed once it has ended.
         /// </summary>
-        protected void Run(string file, string arguments)
+        protected string Run(string file, string arguments)
         {
-            Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, WorkingDirectory = Folder }).WaitForExit();
+            Process process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Folder });
+            string printed = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return printed;
         }
     }
 }
