@@ -234,11 +234,17 @@ namespace Tests
         }
 
         [Fact]
-        public void TheLanLocationsComeFromTheSectionOfTheModel()
+        public void TheLanLocationsComeFromTheSectionOfTheModelAndItsPcbaVersion()
         {
+            File.WriteAllText(Folder + "PrpHsrConfiguration.ini", "[PrpLanInfo DEMO-PC100]\nCount=1\nLan1=" + Lan2 + "\n" + Ini);
             ConfigModuleCard configModuleCard = new ConfigModuleCard();
             configModuleCard.GetOnBoardLan();
             Assert.Equal(new[] { Lan1, Lan2 }, configModuleCard.GetPrpLanLocation().Select(l => l.ToString()));
+
+            // A version that has no section of its own takes the model's section without one.
+            Wmi(BaseBoard.Replace("A01", "A02") + Lans);
+            configModuleCard.GetOnBoardLan();
+            Assert.Equal(new[] { Lan2 }, configModuleCard.GetPrpLanLocation().Select(l => l.ToString()));
         }
     
         [Fact]

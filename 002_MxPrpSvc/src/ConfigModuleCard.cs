@@ -85,8 +85,7 @@ namespace MxPrpSvc
 
         /// <summary>
         /// Picks the first PrpLanInfo section that contains the model name with leading whitespace
-        /// removed. Both branches accept the same sections, so whether the PCBA version appears
-        /// does not change which one is chosen.
+        /// removed and the PCBA version; when there is none, the first that contains the model name.
         /// </summary>
         private string GetSectionName()
         {
@@ -101,8 +100,10 @@ namespace MxPrpSvc
                 {
                     if (section.SectionName.Contains(_modelNameSubstring) && !section.SectionName.Contains(_PCBAVersion))
                     {
-                        sectionName = section.SectionName;
-                        break;
+                        if (sectionName == string.Empty)
+                        {
+                            sectionName = section.SectionName;
+                        }
                     }
                     else if (section.SectionName.Contains(_modelNameSubstring) && section.SectionName.Contains(_PCBAVersion))
                     {
