@@ -252,8 +252,8 @@ namespace MxPrpSvc
             Worker.boardcontroller.boardControllerFuction(getGUID);
         }
         /// <summary>
-        /// Matches NET drivers to the configured LAN locations and records each match by its match
-        /// order.
+        /// Matches NET drivers to the configured LAN locations, up to one per configured LAN, and
+        /// records each distinct driver by its order among them.
         /// </summary>
         public void DetectPrpCardInfo()
         {
@@ -286,6 +286,7 @@ namespace MxPrpSvc
                         if (PrpLanLocation[i].ToString().CompareTo(win32PnPSignedDriver[j].Location) == 0)
                         {
                             s[prpLanCardcount++] = j;
+                            break;
                         }
                     }
                 }
@@ -296,10 +297,10 @@ namespace MxPrpSvc
                     if (!prpLanResult.Contains(win32PnPSignedDriver[s[k]]))
                     {
                         prpLanResult.Add(win32PnPSignedDriver[s[k]]);
-                        GetPrPCardInformation(k, prpLanResult[k]);
+                        GetPrPCardInformation(prpLanResult.Count - 1, prpLanResult[prpLanResult.Count - 1]);
                         // Sets ShowWindow Status to 1 when a matched location differs from the one
                         // saved on the last run.
-                        if (oldPrpLanLocation[k].ToString().CompareTo(win32PnPSignedDriver[s[k]].Location) != 0)
+                        if (oldPrpLanLocation[prpLanResult.Count - 1].ToString().CompareTo(win32PnPSignedDriver[s[k]].Location) != 0)
                         {
                             Win32Calls.WritePrivateProfileString("ShowWindow", "Status", "1", string.Format("{0}{1}", Worker.folderPath, "PrpHsrConfiguration.ini"));
                         }
