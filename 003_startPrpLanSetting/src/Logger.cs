@@ -82,13 +82,12 @@ namespace startPrpLanSetting
             File.AppendAllText(LogPath, log, Encoding.Unicode);
         }
         /// <summary>
-        /// These fields are separate from the LogPath property, and LogEvent never reads them.
+        /// SetLogPath sets the LogPath property; LogEvent never reads logSize.
         /// </summary>
-        private string logPath;
         private int logSize;
         public void SetLogPath(string logPath) {
             Console.Write("Logger : SetLogPath");
-            this.logPath = logPath;
+            LogPath = logPath;
         }
         public void SetLogSize(int logSize)
         {
