@@ -29,16 +29,19 @@ namespace Tests
             "[Win32_NetworkAdapter]\nNetConnectionID=PRP 1\nPhysicalAdapter=true\nPNPDeviceID=PCI\\LAN1\nGUID={GUID-1}\n" +
             "[Win32_NetworkAdapter]\nNetConnectionID=PRP 2\nPhysicalAdapter=true\nPNPDeviceID=PCI\\LAN2\nGUID={GUID-2}\n";
 
-        private readonly RegistryKey settings = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\SELMERIA\MxPrp");
+        /// <summary>
+        /// Opened afresh on each use: under Mono, closing a key ends every other open instance of it.
+        /// </summary>
+        private static RegistryKey Settings => Registry.LocalMachine.CreateSubKey(@"SOFTWARE\SELMERIA\MxPrp");
         private readonly UpdateStatus updateStatus = new UpdateStatus();
 
         public ServiceTests()
         {
-            settings.SetValue("ModelName", " DEMO-PC100");
-            settings.SetValue("ModeOfBoard0", 1);
-            settings.SetValue("speedMode0", 1);
-            settings.SetValue("ModeOfBoard2", 2);
-            settings.SetValue("speedMode2", 2);
+            Settings.SetValue("ModelName", " DEMO-PC100");
+            Settings.SetValue("ModeOfBoard0", 1);
+            Settings.SetValue("speedMode0", 1);
+            Settings.SetValue("ModeOfBoard2", 2);
+            Settings.SetValue("speedMode2", 2);
             File.WriteAllText(Folder + "PrpHsrConfiguration.ini", Ini);
             Wmi(BaseBoard + Lans);
             Device(TwoBoards);
@@ -189,8 +192,8 @@ namespace Tests
         {
             Start();
             Stop();
-            Assert.Equal(5, settings.GetValue("ExistModuleCard"));
-            Assert.Equal(2, settings.GetValue("PRPCardCount"));
+            Assert.Equal(5, Settings.GetValue("ExistModuleCard"));
+            Assert.Equal(2, Settings.GetValue("PRPCardCount"));
             Assert.Equal(new[] { "5", "2" }, new[] { Read("PRPCardCount", "BoardIndex"), Read("PRPCardCount", "Count") });
             Assert.True(File.Exists("/dev/shm/MxPrpBoard2"));
 
@@ -214,7 +217,7 @@ namespace Tests
             Assert.Equal(@"PCI\LAN2", Read("PrpPNPDeviceID", "PrpLan1"));
             Assert.Equal("{GUID-2}", Read("GUID", "PrpCard1"));
             Assert.Equal(new[] { "1", "1" }, new[] { Read("ServiceStatus", "Status"), Read("ShowWindow", "Status") });
-            Assert.Equal("A01", settings.GetValue("PCBAVersion"));
+            Assert.Equal("A01", Settings.GetValue("PCBAVersion"));
 
             Win32Calls.WritePrivateProfileString("ShowWindow", "Status", "0", Folder + "PrpHsrConfiguration.ini");
             Start();
@@ -270,7 +273,7 @@ namespace Tests
         {
             Start();
             Assert.Equal(new[] { "SetSpeedMode 0x58 1", "SetSpeedMode 0x5A 2" }, SentInTwoPasses("SetSpeedMode"));
-            settings.SetValue("speedMode2", 3);
+            Settings.SetValue("speedMode2", 3);
             Assert.Equal(new[] { "SetSpeedMode 0x5A 3" }, SentInTwoPasses("SetSpeedMode"));
             Stop();
         }

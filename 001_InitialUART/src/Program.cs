@@ -16,9 +16,9 @@ namespace InitialUART {
                 // A negative result is taken to mean the port has no interface mode set yet.
                 if (GetUartMode(i) < 0) {
                     // Registry64 reads the 64-bit view even when this process runs as 32-bit.
-                    RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
+                    RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
                             RegistryView.Registry64);
-                    key = key.OpenSubKey(@"SOFTWARE\MOXA\SerialInterface");
+                    RegistryKey key = baseKey.OpenSubKey(@"SOFTWARE\MOXA\SerialInterface");
                     if (key != null) {
                         int value;
                         try {
@@ -29,9 +29,11 @@ namespace InitialUART {
                         } catch(Exception) {
                             SetUartMode(i, 0);
                         }
+                        key.Close();
                     } else {
                         SetUartMode(i, 0);
                     }
+                    baseKey.Close();
                 }
             }
         }

@@ -236,6 +236,7 @@ namespace MxPrpSvc
             // OpenSubKey returns null if the key does not exist, and SetValue then throws.
             RegistryKey target = Registry.LocalMachine.OpenSubKey(registryKeyPath, true);
             target.SetValue("ExistModuleCard", existModuleCard);
+            target.Close();
         }
 
         public void UpdatePRPCardCount()
@@ -243,6 +244,7 @@ namespace MxPrpSvc
             Win32Calls.WritePrivateProfileString("PRPCardCount", "Count", Worker.moduleCardCount.ToString(), string.Format("{0}{1}", Worker.folderPath, "PrpHsrConfiguration.ini"));
             RegistryKey target = Registry.LocalMachine.OpenSubKey(registryKeyPath, true);
             target.SetValue("PRPCardCount", Worker.moduleCardCount);
+            target.Close();
         }
 
         public void DetectFirstTime()
@@ -399,6 +401,7 @@ namespace MxPrpSvc
                         string registryPath = @"SOFTWARE\SELMERIA\MxPrp";
                         RegistryKey mxPRPReg = Registry.LocalMachine.OpenSubKey(registryPath, true);
                         mxPRPReg.SetValue("PCBAVersion", pcbaVersion, RegistryValueKind.String);
+                        mxPRPReg.Close();
                     }
                     catch (Exception e)
                     {

@@ -13,7 +13,10 @@ namespace MxPrpSvc
         /// </summary>
         public static void ExecuteProgram(string path, string arguments)
         {
-            Start(path, arguments)?.WaitForExit();
+            using (Process process = Start(path, arguments))
+            {
+                process?.WaitForExit();
+            }
         }
 
         /// <summary>
@@ -21,7 +24,7 @@ namespace MxPrpSvc
         /// </summary>
         public static void ExecutePRPSupervisionFrame()
         {
-            Start(Worker.folderPath + "PRPSupervisionFrame.exe", "");
+            Start(Worker.folderPath + "PRPSupervisionFrame.exe", "")?.Dispose();
         }
 
         private static Process Start(string path, string arguments)

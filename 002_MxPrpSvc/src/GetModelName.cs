@@ -11,6 +11,7 @@ namespace MxPrpSvc
         {
             RegistryKey target = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\SELMERIA\MxPrp");
             string modelName = target?.GetValue("ModelName") as string;
+            target?.Close();
             return string.IsNullOrEmpty(modelName) ? WMI.GetModelName() : modelName;
         }
     }

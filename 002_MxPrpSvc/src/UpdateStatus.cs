@@ -60,6 +60,7 @@ namespace MxPrpSvc
                 foreach (var prp in Process.GetProcessesByName("PRPSupervisionFrame"))
                 {
                     prp.Kill();
+                    prp.Dispose();
                 }
                 SettingPRPHSR(boardIndex, moduleCardIndex, newPrpMode);
 

@@ -93,9 +93,11 @@ namespace MxPrpSvc
         public static int GetRegistrySetting(int boardIndex)
         {
             string keyName = @"Software\Selmeria\MxPrp";
-            RegistryKey target = Registry.LocalMachine.OpenSubKey(keyName);
-            string valueName = string.Format(@"ModeOfBoard{0}", boardIndex);
-            return (int)target.GetValue(valueName);
+            using (RegistryKey target = Registry.LocalMachine.OpenSubKey(keyName))
+            {
+                string valueName = string.Format(@"ModeOfBoard{0}", boardIndex);
+                return (int)target.GetValue(valueName);
+            }
         }
 
         /// <summary>
@@ -104,9 +106,11 @@ namespace MxPrpSvc
         public static int GetSpeedRegistrySetting(int boardIndex)
         {
             string keyName = @"Software\Selmeria\MxPrp";
-            RegistryKey target = Registry.LocalMachine.OpenSubKey(keyName);
-            string valueName = string.Format(@"speedMode{0}", boardIndex);
-            return (int)target.GetValue(valueName);
+            using (RegistryKey target = Registry.LocalMachine.OpenSubKey(keyName))
+            {
+                string valueName = string.Format(@"speedMode{0}", boardIndex);
+                return (int)target.GetValue(valueName);
+            }
         }
 
         /// <summary>
