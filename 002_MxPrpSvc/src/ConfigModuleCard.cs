@@ -299,10 +299,11 @@ namespace MxPrpSvc
                     if (!prpLanResult.Contains(win32PnPSignedDriver[s[k]]))
                     {
                         prpLanResult.Add(win32PnPSignedDriver[s[k]]);
-                        GetPrPCardInformation(prpLanResult.Count - 1, prpLanResult[prpLanResult.Count - 1]);
+                        int prpCardNum = prpLanResult.Count - 1;
+                        GetPrPCardInformation(prpCardNum, prpLanResult[prpCardNum]);
                         // Sets ShowWindow Status to 1 when a matched location differs from the one
                         // saved on the last run.
-                        if (oldPrpLanLocation[prpLanResult.Count - 1].ToString().CompareTo(win32PnPSignedDriver[s[k]].Location) != 0)
+                        if (oldPrpLanLocation[prpCardNum].ToString().CompareTo(win32PnPSignedDriver[s[k]].Location) != 0)
                         {
                             Win32Calls.WritePrivateProfileString("ShowWindow", "Status", "1", string.Format("{0}{1}", Worker.folderPath, "PrpHsrConfiguration.ini"));
                         }
