@@ -128,14 +128,14 @@ namespace MxPrpSvc
         /// </summary>
         public static void WriteLog(string source, string logMsg, int eventType)
         {
-            string cs = "MxPrpHsr";
-            string ssource = "Selmeria PRP HSR Utility";
+            string sourceName = "MxPrpHsr";
+            string logName = "Selmeria PRP HSR Utility";
 
-            if (!EventLog.SourceExists(cs))
+            if (!EventLog.SourceExists(sourceName))
             {
-                EventLog.CreateEventSource(cs, ssource);
+                EventLog.CreateEventSource(sourceName, logName);
             }
-            using (EventLog eventLog = new EventLog(ssource))
+            using (EventLog eventLog = new EventLog(logName))
             {
                 eventLog.Source = source; // the real source can identify from where this event log event arises from.
                 switch (eventType)
