@@ -167,8 +167,7 @@ namespace MxPrpSvc
         /// </summary>
         public int ScanModuleCard()
         {
-            int originBoardIndex;
-            originBoardIndex = GetOriginBoardIndex(); // get OriginBoardIndex before plug command
+            int originBoardIndex = GetOriginBoardIndex(); // get OriginBoardIndex before plug command
             int boardIndex = GetSwitchSelect(); // bit mask of the connected boards
             SetExistModuleCard(boardIndex); // Store data in Registry
             Win32Calls.WritePrivateProfileString("PRPCardCount", "BoardIndex", boardIndex.ToString(), string.Format("{0}{1}", Worker.folderPath, "PrpHsrConfiguration.ini"));
@@ -263,17 +262,13 @@ namespace MxPrpSvc
             Thread.Sleep(2000);
             try
             {
-                int win32PnPSignedDriverCount = 0;
+                List<WMI.Win32PnPSignedDriver> win32PnPSignedDrivers = WMI.GetWin32PnPSignedDriver();
                 List<WMI.Win32PnPSignedDriver> win32PnPSignedDriver = new List<WMI.Win32PnPSignedDriver>();
-                List<WMI.Win32PnPSignedDriver> win32PnPSignedDrivers = new List<WMI.Win32PnPSignedDriver>();
-                win32PnPSignedDrivers = WMI.GetWin32PnPSignedDriver();
-                win32PnPSignedDriver = new List<WMI.Win32PnPSignedDriver>();
                 foreach (var item in win32PnPSignedDrivers)
                 {
                     if (!String.IsNullOrEmpty(item.Location) && !String.IsNullOrEmpty(item.DeviceClass) && item.DeviceClass.Contains("NET") && !win32PnPSignedDriver.Contains(item))
                     {
                         win32PnPSignedDriver.Add(item);
-                        win32PnPSignedDriverCount++;
                     }
                 }
 
@@ -328,8 +323,7 @@ namespace MxPrpSvc
         {
             try
             {
-                List<WMI.Win32NetworkAdapter> win32NetworkAdapter = new List<WMI.Win32NetworkAdapter>();
-                win32NetworkAdapter = WMI.GetWin32NetworkAdapter();
+                List<WMI.Win32NetworkAdapter> win32NetworkAdapter = WMI.GetWin32NetworkAdapter();
                 foreach (var item in win32NetworkAdapter)
                 {
                     if (!String.IsNullOrEmpty(item.PNPDeviceID) && !String.IsNullOrEmpty(prpObj.DeviceID) && item.PNPDeviceID.CompareTo(prpObj.DeviceID) == 0)
@@ -383,8 +377,7 @@ namespace MxPrpSvc
             string pcbaVersion = string.Empty;
             try
             {
-                WMI.Win32BaseBoard win32BaseBoard = new WMI.Win32BaseBoard();
-                win32BaseBoard = WMI.GetWin32BaseBoard();
+                WMI.Win32BaseBoard win32BaseBoard = WMI.GetWin32BaseBoard();
                 if (!win32BaseBoard.ConfigOptions[1].Contains("ConfigOptions")) // Read another useless Product name.
                 {
                     // These board families keep the version in the second entry; all other

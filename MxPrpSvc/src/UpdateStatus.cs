@@ -46,8 +46,7 @@ namespace MxPrpSvc
         int ledMode = 0;
         public int UpdatePrpHsrMode(int boardIndex, int moduleCardIndex)
         {
-            int newPrpMode;
-            newPrpMode = Worker.GetRegistrySetting(boardIndex);
+            int newPrpMode = Worker.GetRegistrySetting(boardIndex);
             // Registry mode 1 becomes LED mode 0 and mode 2 becomes LED mode 1.
             ledMode = newPrpMode - 1; // set mode to led mode
 
@@ -86,13 +85,13 @@ namespace MxPrpSvc
             if (prpHsrMode == 1)
             {
                 prpCommand = string.Format("{0}{1}", Worker.folderPath, "SetPrpMode.exe");
-                ExecuteProgramLib.ExecuteProgram(prpCommand, string.Format(@"{0}", boardIndex));
+                ExecuteProgramLib.ExecuteProgram(prpCommand, boardIndex.ToString());
                 Win32Calls.WritePrivateProfileString("Mode", "PrpCard" + moduleCardIndex.ToString(), "prp", string.Format("{0}{1}", Worker.folderPath, "PrpHsrConfiguration.ini"));
             }
             if (prpHsrMode == 2)
             {
                 prpCommand = string.Format("{0}{1}", Worker.folderPath, "SetHsrMode.exe");
-                ExecuteProgramLib.ExecuteProgram(prpCommand, string.Format(@"{0}", boardIndex));
+                ExecuteProgramLib.ExecuteProgram(prpCommand, boardIndex.ToString());
                 Win32Calls.WritePrivateProfileString("Mode", "PrpCard" + moduleCardIndex.ToString(), "hsr", string.Format("{0}{1}", Worker.folderPath, "PrpHsrConfiguration.ini"));
             }
 
@@ -109,8 +108,7 @@ namespace MxPrpSvc
             // Each board sits at the base SMBus address plus its board index, for example board 2
             // at 0x58 + 2 = 0x5A.
             currentPrpBusAddress += (byte)boardIndex;
-            int newSpeedMode;
-            newSpeedMode = Worker.GetSpeedRegistrySetting(boardIndex);
+            int newSpeedMode = Worker.GetSpeedRegistrySetting(boardIndex);
             if (Worker.currentSpeedMode[boardIndex] != newSpeedMode)
             {
                 Worker.currentSpeedMode[boardIndex] = newSpeedMode;
