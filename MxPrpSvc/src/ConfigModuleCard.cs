@@ -34,7 +34,7 @@ namespace MxPrpSvc
         private StringBuilder tempPrpLanCount = new StringBuilder(255);
 
         //StringBuilder
-        private StringBuilder[] PrpLanLocation;
+        private StringBuilder[] configuredPrpLanLocation;
         private StringBuilder[] oldPrpLanLocation;
 
         //Interface
@@ -55,7 +55,7 @@ namespace MxPrpSvc
             _PCBAVersion = GetPCBAVersionToReg();
             PrpLanCount = GetPrpLanCount();
             InitPrpLan();
-            PrpLanLocation = GetPrpLanLocation();
+            configuredPrpLanLocation = GetPrpLanLocation();
             oldPrpLanLocation = GetoldPrpLanLocation();
         }
 
@@ -123,14 +123,14 @@ namespace MxPrpSvc
         {
             string sectionName = GetSectionName();
 
-            PrpLanLocation = new StringBuilder[PrpLanCount];
+            configuredPrpLanLocation = new StringBuilder[PrpLanCount];
             for (int i = 0; i < PrpLanCount; i++)
             {
-                PrpLanLocation[i] = new StringBuilder(256);
-                Win32Calls.GetPrivateProfileString(sectionName, "Lan" + (i + 1).ToString(), "", PrpLanLocation[i], 255, Worker.folderPath + "PrpHsrConfiguration.ini");
+                configuredPrpLanLocation[i] = new StringBuilder(256);
+                Win32Calls.GetPrivateProfileString(sectionName, "Lan" + (i + 1).ToString(), "", configuredPrpLanLocation[i], 255, Worker.folderPath + "PrpHsrConfiguration.ini");
             }
 
-            return PrpLanLocation;
+            return configuredPrpLanLocation;
         }
 
         /// <summary>
@@ -263,26 +263,26 @@ namespace MxPrpSvc
             try
             {
                 List<WMI.Win32PnPSignedDriver> win32PnPSignedDrivers = WMI.GetWin32PnPSignedDriver();
-                List<WMI.Win32PnPSignedDriver> win32PnPSignedDriver = new List<WMI.Win32PnPSignedDriver>();
+                List<WMI.Win32PnPSignedDriver> netDrivers = new List<WMI.Win32PnPSignedDriver>();
                 foreach (var item in win32PnPSignedDrivers)
                 {
-                    if (!String.IsNullOrEmpty(item.Location) && !String.IsNullOrEmpty(item.DeviceClass) && item.DeviceClass.Contains("NET") && !win32PnPSignedDriver.Contains(item))
+                    if (!String.IsNullOrEmpty(item.Location) && !String.IsNullOrEmpty(item.DeviceClass) && item.DeviceClass.Contains("NET") && !netDrivers.Contains(item))
                     {
-                        win32PnPSignedDriver.Add(item);
+                        netDrivers.Add(item);
                     }
                 }
 
-                int[] s = new int[PrpLanCount];
+                int[] matchedDriverIndexes = new int[PrpLanCount];
                 int prpLanCardcount = 0;
                 for (int i = 0; i < PrpLanCount; i++)
                 {
-                    for (int j = 0; j < win32PnPSignedDriver.Count; j++)
+                    for (int j = 0; j < netDrivers.Count; j++)
                     {
-                        // An exact, case-sensitive comparison of the location strings; s holds
-                        // driver indices in configured LAN order.
-                        if (PrpLanLocation[i].ToString().CompareTo(win32PnPSignedDriver[j].Location) == 0)
+                        // An exact, case-sensitive comparison of the location strings;
+                        // matchedDriverIndexes holds driver indices in configured LAN order.
+                        if (configuredPrpLanLocation[i].ToString().CompareTo(netDrivers[j].Location) == 0)
                         {
-                            s[prpLanCardcount++] = j;
+                            matchedDriverIndexes[prpLanCardcount++] = j;
                             break;
                         }
                     }
@@ -291,14 +291,14 @@ namespace MxPrpSvc
                 List<WMI.Win32PnPSignedDriver> prpLanResult = new List<WMI.Win32PnPSignedDriver>();
                 for (int k = 0; k < prpLanCardcount; k++)
                 {
-                    if (!prpLanResult.Contains(win32PnPSignedDriver[s[k]]))
+                    if (!prpLanResult.Contains(netDrivers[matchedDriverIndexes[k]]))
                     {
-                        prpLanResult.Add(win32PnPSignedDriver[s[k]]);
+                        prpLanResult.Add(netDrivers[matchedDriverIndexes[k]]);
                         int prpCardNum = prpLanResult.Count - 1;
                         GetPrPCardInformation(prpCardNum, prpLanResult[prpCardNum]);
                         // Sets ShowWindow Status to 1 when a matched location differs from the one
                         // saved on the last run.
-                        if (oldPrpLanLocation[prpCardNum].ToString().CompareTo(win32PnPSignedDriver[s[k]].Location) != 0)
+                        if (oldPrpLanLocation[prpCardNum].ToString().CompareTo(netDrivers[matchedDriverIndexes[k]].Location) != 0)
                         {
                             Win32Calls.WritePrivateProfileString("ShowWindow", "Status", "1", string.Format("{0}{1}", Worker.folderPath, "PrpHsrConfiguration.ini"));
                         }
